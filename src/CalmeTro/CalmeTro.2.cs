@@ -12,9 +12,6 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Diagnostics;
 
-using LocalEFTLib;
-using LocalEFTLib.Floating;
-using LocalEFTLib.Fixed;
 using CalmeTro.Properties;
 using Newtonsoft.Json;
 

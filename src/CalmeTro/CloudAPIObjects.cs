@@ -72,6 +72,22 @@ namespace CalmeTro
         public ErrorDetails error { get; set; }
     }
 
+    /// <summary>
+    /// A notification of the self-service poll, with the service's user message, for the till's
+    /// display.
+    /// </summary>
+    public class DisplayEvent : EventArgs
+    {
+        public Notifications notification { get; set; }
+        public String userMessage { get; set; }
+
+        public DisplayEvent(Notifications notification, String userMessage)
+        {
+            this.notification = notification;
+            this.userMessage = userMessage;
+        }
+    }
+
     public class ErrorDetails
     {
         public String title { get; set; }

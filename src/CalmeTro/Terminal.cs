@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Text;
 
 namespace CalmeTro
 {
     public class Terminal
     {
+        public Terminal()
+        {
+            error = new List<String>();
+        }
         public String tid { get; set; }
         public Terminal_Status status { get; set; }
         public Currency currency { get; set; }
@@ -193,5 +198,41 @@ namespace CalmeTro
             " * * * * * * * * * * * \r\n" +
             " *   D E C L I N E D  *\r\n" +
             " * * * * * * * * * * * \r\n";
+
+        /// <summary>
+        /// The receipt as text, one line per receipt line; formats are not rendered.
+        /// </summary>
+        public static String ReceiptText(IList<ReceiptLine> lines)
+        {
+            StringBuilder sbText = new StringBuilder();
+            foreach (ReceiptLine line in lines)
+            {
+                switch (line.type)
+                {
+                    case ReceiptLineType.CARRIAGE_RETURN:
+                        sbText.Append("\r\n");
+                        break;
+                    case ReceiptLineType.LINE_SEPARATOR_SINGLE:
+                        sbText.Append(strLineSeperator);
+                        break;
+                    case ReceiptLineType.LINE_SEPARATOR_DOUBLE:
+                        sbText.Append(strDoubleLineSeperator);
+                        break;
+                    case ReceiptLineType.BOX_DECLINE:
+                        sbText.Append(strDeclineBox);
+                        break;
+                    case ReceiptLineType.BOX_VOID:
+                        sbText.Append(strVoidBox);
+                        break;
+                    case ReceiptLineType.TICKET_FEED:
+                        sbText.Append(strTicketFeed);
+                        break;
+                    default:
+                        sbText.Append(line.value + "\r\n");
+                        break;
+                }
+            }
+            return sbText.ToString();
+        }
     }
 }

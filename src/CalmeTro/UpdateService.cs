@@ -22,7 +22,8 @@ namespace CalmeTro
         private OperatingSystem os = Environment.OSVersion;
         public void CheckForUpdate(string strProductName, bool bAuto)
         {
-
+            this.strProductName = strProductName;
+            PerformUpdate();
         }
         private Form1 parent;
         

@@ -1774,8 +1774,7 @@ namespace CalmeTro
             {
                 Terminal result = new Terminal();
                 string szErrorMsg = "Not valid json response:" + responseBody;
-                // Add relies on Terminal creating its error list in the constructor. Otherwise it
-                // throws inside this catch.
+                // Terminal's constructor creates its error list, so Add is safe here.
                 result.error.Add(szErrorMsg);
 
                 if (OnError != null)
