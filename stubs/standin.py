@@ -2,8 +2,8 @@
 """Stand-in for the three outside servers that CalmeTro names, served as one HTTP proxy on 127.0.0.1.
 
 - the Seltelix Connect cloud (*.connect.seltelix.cloud): HTTPS through CONNECT, with the certificate
-  that stubs/run made; the account and terminals come from stubs/terminals.json;
-- the update server (www.updateserver.example): plain http, files from STANDIN_UPDATES;
+  that stubs/run made; the account, its host name and terminals come from stubs/terminals.json;
+- the update server (www.updateserver.example): HTTPS through CONNECT too, files from STANDIN_UPDATES;
 - the licence host (eft.licensing.example) and any other host: always refused.
 """
 import base64
@@ -232,7 +232,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_CONNECT(self):
         host, _, port = self.path.partition(":")
-        if not host.endswith(CLOUD_SUFFIX) or port != "443":
+        if not (host.endswith(CLOUD_SUFFIX) or host == UPDATE_HOST) or port != "443":
             self.reply(403, b"refused", "text/plain")
             self.close_connection = True
             return
@@ -246,11 +246,13 @@ class Handler(BaseHTTPRequestHandler):
         CloudHandler(tunnel, self.client_address, self.server)
 
     def do_GET(self):
-        url = urlsplit(self.path)
-        if url.hostname != UPDATE_HOST:
-            self.reply(502, b"no such host here", "text/plain")
-            return
-        parts = url.path.strip("/").split("/")
+        # Plain http reaches no host here: the cloud and the update server are served over https.
+        self.reply(502, b"no such host here", "text/plain")
+
+    do_POST = do_PUT = do_DELETE = do_GET
+
+    def serve_update(self):
+        parts = urlsplit(self.path).path.strip("/").split("/")
         if len(parts) != 3 or parts[0] != "updates" or ".." in parts:
             self.reply(404, b"not found", "text/plain")
             return
@@ -266,18 +268,22 @@ class Handler(BaseHTTPRequestHandler):
         else:
             self.reply(404, b"not found", "text/plain")
 
-    do_POST = do_PUT = do_DELETE = do_GET
-
 
 class CloudHandler(Handler):
-    """The requests that arrive inside a CONNECT tunnel to the cloud."""
+    """The requests that arrive inside a CONNECT tunnel: the update server's, else the cloud's."""
 
     def handle_cloud(self):
         length = int(self.headers.get("Content-Length") or 0)
         raw = self.rfile.read(length) if length else b""
+        host = self.headers.get("Host", "").split(":")[0]
+        if host == UPDATE_HOST:
+            return self.serve_update()
+        if host != ACCOUNT["hostName"] + CLOUD_SUFFIX:
+            # As at the cloud's front server, a host with no account gets a page, not the API's JSON.
+            return self.reply(404, b"<html><body><h1>404 Not Found</h1></body></html>", "text/html")
         try:
             with lock:
-                cloud = Cloud(self.headers.get("Host", "").split(":")[0], self.headers)
+                cloud = Cloud(host, self.headers)
                 code, body = cloud.serve(self.command, urlsplit(self.path).path, json.loads(raw or b"{}"))
         except ApiError as e:
             code, body = e.code, e.body

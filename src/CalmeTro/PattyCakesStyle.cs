@@ -152,7 +152,7 @@ namespace CalmeTro
             c.BackColor = PattyNinjaDark;
 
 
-            if (c.Font.Name == pattyfontname) return;
+            if (c.Font.Name == pattyfontname && c.Font != c.Parent?.Font) return;
             
 
 
@@ -303,7 +303,7 @@ namespace CalmeTro
 
 
 
-            Rectangle borderRect = p.ClipRectangle;
+            Rectangle borderRect = box.ClientRectangle;
             p.Graphics.FillRectangle(new SolidBrush(PattyNinjaDark), borderRect);
 
 
@@ -311,7 +311,7 @@ namespace CalmeTro
             Pen pen = new Pen(PattyOrange);
             pen.Width = 2;
 
-            Rectangle textRect = p.ClipRectangle;
+            Rectangle textRect = box.ClientRectangle;
             textRect.X = textRect.X + 3;
             textRect.Width = txtSize.Width + 3;
             textRect.Height = txtSize.Height;

@@ -92,6 +92,8 @@ namespace CalmeTro
                 {
 
                     Debug.WriteLine(ex.Message);
+                    parent.Log.addEntry("Update Failed: " + ex.Message);
+                    return;
                 }
 
             }
@@ -128,11 +130,12 @@ namespace CalmeTro
                     {
                         parent.bPleaseClose = true;
                     }
+                    launchCmd.Dispose();
                 }
                 catch (Exception ex)
                 {
                     Debug.WriteLine(ex.Message);
-                    Debug.WriteLine(ex.Message);
+                    parent.Log.addEntry("Update Failed: " + ex.Message);
 
                 }
             }
@@ -188,10 +191,10 @@ namespace CalmeTro
             try
             {
 
-                Stream tocStream = GetFile("gettoc.php", 0);
-                m_Toc = XDocument.Load(tocStream);
-                tocStream.Close();
-                tocStream.Dispose();
+                using (Stream tocStream = GetFile("gettoc.php", 0))
+                {
+                    m_Toc = XDocument.Load(tocStream);
+                }
 
             }
             catch (Exception ex)
@@ -210,7 +213,7 @@ namespace CalmeTro
         {
             Debug.WriteLine("getting " + strFileName);
             string url =
-            String.Format("http://{0}/{1}/{2}/{3}?ver={4}", strUpdateHost, strUpdatePath, strProductName, strFileName, nVersionID);
+            String.Format("https://{0}/{1}/{2}/{3}?ver={4}", strUpdateHost, strUpdatePath, strProductName, strFileName, nVersionID);
 
             if (strType == "")
             {
@@ -250,7 +253,7 @@ namespace CalmeTro
                 string copyAsName = exe.Substring(i + 1, exe.Length - i - 11);
                 try
                 {
-                    File.Copy(copyAsName + "update.exe", copyAsName, true);
+                    File.Copy(copyAsName + "update.exe", copyAsName + ".exe", true);
                     File.Delete(copyAsName + "update.exe");
                 }
                 catch (Exception ex)

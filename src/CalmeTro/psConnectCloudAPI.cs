@@ -228,7 +228,7 @@ namespace CalmeTro
 				}
 				return TransactionResultArgs.ErrorResult(errortitle, errormsg);
                 }
-                catch (JsonSerializationException)//Error response is not expected format.... 
+                catch (JsonException)//Error response is not expected format.... 
                 {
                     return TransactionResultArgs.ErrorResult(szNotJsonMsg, response.Body);
                 }
@@ -245,8 +245,7 @@ namespace CalmeTro
         /// <summary>
         /// Polls the transaction URL until a finished result, an error, or too many failures.
         /// Display events fire only for notifications not seen before. Each receipt kind is raised
-        /// on every good poll in which it is present, because the printed flags below are never
-        /// set.
+        /// once, on the first good poll in which it is present.
         /// </summary>
         async Task<TransactionResultArgs> PollTransactionLocation(string locationUrl, string tid)
         {
@@ -359,8 +358,6 @@ namespace CalmeTro
                                 }
                             }
                         }
-                        // customerReceiptPrinted stays false, so a customer receipt present in a
-                        // poll is raised again on every later good poll.
                         if (customerReceiptPrinted == false)
                         {
                             if (currentTransactionState?.receiptLines?.CUSTOMER != null)
@@ -372,14 +369,13 @@ namespace CalmeTro
                                 receipt.lines = currentTransactionState.receiptLines.CUSTOMER;
                                 WebSocketCustomerReceipt?.Invoke(this, receipt);
                                 LastCustomerReceipt = currentTransactionState.receiptLines.CUSTOMER;
+                                customerReceiptPrinted = true;
                                 // Short gap between the customer receipt and the merchant receipt
                                 // events.
                                 await Task.Delay(100);
                             }
                         }
 
-                        // merchantReceiptPrinted stays false, so a merchant receipt present in a
-                        // poll is raised again on every later good poll.
                         if (merchantReceiptPrinted == false)
                         {
                             if (currentTransactionState?.receiptLines?.MERCHANT != null)
@@ -390,14 +386,13 @@ namespace CalmeTro
                                 receipt.lines = currentTransactionState.receiptLines.MERCHANT;
                                 WebSocketMerchantReceipt?.Invoke(this, receipt);
                                 LastMerchantReceipt = currentTransactionState.receiptLines.MERCHANT;
+                                merchantReceiptPrinted = true;
                                 await Task.Delay(100);
                             }
                         }
 
-                        // notifications is dereferenced without a null check. A response without
-                        // notifications throws here, and the exception leaves this method, because
-                        // only JsonReaderException is caught.
-                        if (currentTransactionState.notifications.Contains(Notifications.TRANSACTION_FINISHED))
+                        // A response without notifications has not finished.
+                        if (currentTransactionState.notifications?.Contains(Notifications.TRANSACTION_FINISHED) == true)
                         {
                             // Only SUCCESSFUL returns with a null error. Every other finished
                             // result carries both the transaction and an error, so callers must
@@ -683,7 +678,7 @@ namespace CalmeTro
                                 failureMessage.error.ErrorMessage = x.Value.ToArray();
                             }
                         }
-                        catch (JsonSerializationException)//Error response is not expected format.... 
+                        catch (JsonException)//Error response is not expected format.... 
                         {
                             failureMessage.error.ErrorMessage = new string[] { webEx.Message };
                         }
@@ -873,7 +868,7 @@ namespace CalmeTro
                             // Only the first entry is checked for a signature request. The event
                             // fires on every poll while that holds, so the handler may run more
                             // than once per sale.
-                            if (transactionResult.notifications[0] == Notifications.SIGNATURE_VERIFICATION && OnSignatureRequired != null)
+                            if (transactionResult.notifications?.Count > 0 && transactionResult.notifications[0] == Notifications.SIGNATURE_VERIFICATION && OnSignatureRequired != null)
                             {
                                 OnSignatureRequired(this, new EventArgs());
                             }
@@ -930,7 +925,7 @@ namespace CalmeTro
                                     failureMessage.error.ErrorMessage = x.Value.ToArray();
                                 }
                             }
-                            catch (JsonSerializationException)//Error response is not expected format.... 
+                            catch (JsonException)//Error response is not expected format.... 
                             {
                                 failureMessage = TransactionResultArgs.TimeoutErrorResult("Lost connection with Seltelix", webEx.Message);
                             }
@@ -1065,7 +1060,7 @@ namespace CalmeTro
 							result.error.bShowOnScreen = true;
 						}
 					}
-                    catch (JsonSerializationException)//Error response is not expected format.... 
+                    catch (JsonException)//Error response is not expected format.... 
                     {
                         result.error = new ErrorDetails();
 						result.error.ErrorMessage = new string[] { webEx.Message };
@@ -1198,6 +1193,7 @@ namespace CalmeTro
 				Stream dataStream = httpReq.GetRequestStream();
 				dataStream.Write(byteArray, 0, byteArray.Length);
 				dataStream.Flush();
+				dataStream.Close();
 				WebResponse response = httpReq.GetResponse();
 				StreamReader sr = new StreamReader(response.GetResponseStream());
 				responseBody = sr.ReadToEnd();
@@ -1232,7 +1228,7 @@ namespace CalmeTro
                             failureMessage.error.ErrorMessage = x.Value.ToArray();
                         }
                     }
-                    catch (JsonSerializationException)//Error response is not expected format.... 
+                    catch (JsonException)//Error response is not expected format.... 
                     {
                         failureMessage.error.ErrorMessage = new string[] { webEx.Message };
                     }
@@ -1395,7 +1391,7 @@ namespace CalmeTro
                             }
                         }
                     }
-                    catch (JsonSerializationException)//Error response is not expected format.... 
+                    catch (JsonException)//Error response is not expected format.... 
                     {
                         ErrorEventArgs Error = new ErrorEventArgs();
                         Error.errorDetail.ErrorMessage = new string[] { webEx.Message };
@@ -1481,6 +1477,7 @@ namespace CalmeTro
                 Stream dataStream = httpReq.GetRequestStream();
                 dataStream.Write(byteArray, 0, byteArray.Length);
                 dataStream.Flush();
+                dataStream.Close();
                 WebResponse response = httpReq.GetResponse();
                 StreamReader sr = new StreamReader(response.GetResponseStream());
                 responseBody = sr.ReadToEnd();
@@ -1516,7 +1513,7 @@ namespace CalmeTro
                             }
                         }
                     }
-                    catch (JsonSerializationException)//Error response is not expected format.... 
+                    catch (JsonException)//Error response is not expected format.... 
                     {
                         ErrorEventArgs Error = new ErrorEventArgs();
                         Error.errorDetail.ErrorMessage = new string[] { webEx.Message };
@@ -1620,6 +1617,7 @@ namespace CalmeTro
                 var dataStream = httpReq.GetRequestStream();
                 dataStream.Write(byteArray, 0, byteArray.Length);
                 dataStream.Flush();
+                dataStream.Close();
                 WebResponse response = httpReq.GetResponse();
                 StreamReader sr = new StreamReader(response.GetResponseStream());
                 responseBody = sr.ReadToEnd();
@@ -1653,7 +1651,7 @@ namespace CalmeTro
                             failureMessage.error.ErrorMessage = x.Value.ToArray();
                         }
                     }
-                    catch (JsonSerializationException)//Error response is not expected format.... 
+                    catch (JsonException)//Error response is not expected format.... 
                     {
                         failureMessage.error.ErrorMessage = new string[] { webEx.Message };
                     }
@@ -1755,7 +1753,7 @@ namespace CalmeTro
                             result.error = x;
                         }
                     }
-                    catch (JsonSerializationException)//Error response is not expected format.... 
+                    catch (JsonException)//Error response is not expected format.... 
                     {
                         result.error = new List<string> { webEx.Message };
                     }

@@ -221,7 +221,7 @@ namespace SeldaVex {
 
                 default:
                     SocketLog?.Invoke(this, "Closing socket due to non standard message:" + msg);
-                    this.currentSocket.Close((int)CloseCodes.InvalidData);
+                    socket.Close((int)CloseCodes.InvalidData);
                     break;
             }
         }

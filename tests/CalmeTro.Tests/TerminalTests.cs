@@ -39,6 +39,20 @@ namespace CalmeTro.Tests
         }
 
         [Fact]
+        public void AHostWithNoAccountGivesAnErrorAndNoTerminals()
+        {
+            psConnectCloudAPI api = TestApp.Api();
+            api.hostName = "nosuch";
+
+            PDQListArgs list = api.UpdateTerminalsList();
+
+            Assert.Equal("Failed to connect to Seltelix", list.error.title);
+            Assert.True(list.error.bShowOnScreen);
+            Assert.Empty(list.terminalList.terminals);
+            Assert.Contains("(404)", api.GetTerminalStatus("22160002").error.Single());
+        }
+
+        [Fact]
         public void TerminalStatusGivesTheStatusOrTheError()
         {
             psConnectCloudAPI api = TestApp.Api();

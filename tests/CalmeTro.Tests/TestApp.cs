@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using CalmeTro;
@@ -47,6 +48,8 @@ namespace CalmeTro.Tests
             Settings.Default.InstallerId = "";
             Settings.Default.WebSocketPort = Port;
             Settings.Default.TerminalId = "22160001";
+            // The window's own update check at start writes notes.txt, as the update tests do.
+            File.Delete("notes.txt");
             Form1 started = null;
             ManualResetEventSlim shown = new ManualResetEventSlim();
             Thread thread = new Thread(() =>
@@ -59,6 +62,17 @@ namespace CalmeTro.Tests
             thread.IsBackground = true;
             thread.Start();
             Assert.True(shown.Wait(60000), "the main window did not open");
+            WaitFor(() =>
+            {
+                try
+                {
+                    return File.ReadAllText("notes.txt") != "";
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
+            });
             return started;
         }
 

@@ -135,6 +135,59 @@ namespace CalmeTro.Tests
         }
 
         [Fact]
+        public void ASelfServiceSaleGoesOnPastAPollWithoutNotificationsAndRaisesEachReceiptOnce()
+        {
+            const string szReceipts = "\"receiptLines\":{\"CUSTOMER\":[{\"type\":\"TEXT\",\"value\":\"C\"}],\"MERCHANT\":[{\"type\":\"TEXT\",\"value\":\"M\"}]}";
+            psConnectCloudAPI api = TestApp.Api();
+            int nReceipts = 0;
+            api.WebSocketCustomerReceipt += (sender, e) => nReceipts++;
+            api.WebSocketMerchantReceipt += (sender, e) => nReceipts++;
+            using (FakeCloud cloud = new FakeCloud(FakeCloud.Started, "200 {\"transactionResult\":\"UNDEFINED\"," + szReceipts + "}", FakeCloud.Paid.TrimEnd('}') + "," + szReceipts + "}"))
+            {
+                TransactionResultArgs result = api.DoSelfServicePACTransactionAsync(FakeCloud.Sale(), cloud.terminal).Result;
+
+                Assert.Equal("2|1|100|0|0|0|", Form1.ResultToResponse(result).ToPipeString());
+                Assert.Equal(2, nReceipts);
+                Assert.False(api.IsBusy());
+            }
+        }
+
+        [Fact]
+        public void ASelfServiceStartAnsweredWithAPageIsAnError()
+        {
+            psConnectCloudAPI api = TestApp.Api();
+            using (FakeCloud cloud = new FakeCloud("502 <html>Bad Gateway</html>"))
+            {
+                TransactionResultArgs result = api.DoSelfServicePACTransactionAsync(FakeCloud.Sale(), cloud.terminal).Result;
+
+                Assert.Equal("2|2|0|0|0|0|Not valid json response: <html>Bad Gateway</html>", Form1.ResultToResponse(result).ToPipeString());
+                Assert.False(api.IsBusy());
+            }
+        }
+
+        static TransactionResultArgs Attended(params string[] aAnswers)
+        {
+            psConnectCloudAPI api = TestApp.Api();
+            TaskCompletionSource<TransactionResultArgs> result = new TaskCompletionSource<TransactionResultArgs>();
+            api.OnTransactionResult += (sender, e) => result.TrySetResult((TransactionResultArgs)e);
+            using (FakeCloud cloud = new FakeCloud(aAnswers))
+            {
+                api.PostTransaction(FakeCloud.Sale(), cloud.terminal);
+                Assert.True(result.Task.Wait(30000));
+                TestApp.WaitFor(() => !api.bInTransaction);
+            }
+            return result.Task.Result;
+        }
+
+        [Fact]
+        public void AnAttendedSaleGoesOnPastAPollWithNoNotificationsAndAStartAnsweredWithAPageIsAnError()
+        {
+            Assert.Equal("2|1|100|0|0|0|", Form1.ResultToResponse(Attended(FakeCloud.Started, "200 {\"transactionResult\":\"UNDEFINED\",\"notifications\":[]}", FakeCloud.Paid)).ToPipeString());
+
+            Assert.Contains("(502)", Attended("502 <html>Bad Gateway</html>").error.ErrorMessage.Single());
+        }
+
+        [Fact]
         public void AnErrorResultIsAnErrorResponse()
         {
             Assert.Equal("2|2|0|0|0|0|Busy: Terminal is Busy", Form1.ResultToResponse(TransactionResultArgs.ErrorResult("Busy", "Terminal is Busy")).ToPipeString());
