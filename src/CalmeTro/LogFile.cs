@@ -61,8 +61,7 @@ namespace CalmeTro
             {
                 if (bLogging)
                 {
-                    DateTime dt = DateTime.Now;
-                    string szEntry = String.Format("{0} : {1}", dt, strLogEntry);
+                    string szEntry = String.Format("{0} : {1}", DateTime.Now, strLogEntry);
                     System.Diagnostics.Trace.WriteLine(szEntry);
                     // The file is opened and closed per entry, so each line is flushed and no
                     // handle is held between calls.

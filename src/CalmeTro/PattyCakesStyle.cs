@@ -176,9 +176,7 @@ namespace CalmeTro
             if (c is Button)
             {
                 Button btn = (Button)c;
-                float fontsize = btn.Font.Size;
-                Font fontNew = new Font(pattyfontname, fontsize);
-                btn.Font = fontNew; 
+                btn.Font = new Font(pattyfontname, btn.Font.Size);
 
                 btn.ForeColor = TextLight;
                 btn.BackColor = PattyBatmanDark;

@@ -66,13 +66,11 @@ namespace CalmeTro
                     string strSource = file.Element("SOURCE").Value;
                     Stream sourceStream = GetFile(strSource, int.Parse(file.Element("SIZE").Value));
                     GZipStream zipStream;
-                    bool bUsedZipStream = false;
 
                     FileStream targetStream = File.Create(file.Element("TARGET").Value);
                     if (strSource.EndsWith(".gz")) // source ends in .gz, so uncompress it on stream.
                     {
                         zipStream = new GZipStream(sourceStream, CompressionMode.Decompress);
-                        bUsedZipStream = true;
                         zipStream.CopyTo(targetStream);
                         zipStream.Close();
                         zipStream.Dispose();
@@ -117,7 +115,7 @@ namespace CalmeTro
                     }
 
 
-                    bool bStarted = launchCmd.Start();
+                    launchCmd.Start();
                     if (!bNoWait)
                     {
                         launchCmd.WaitForExit();

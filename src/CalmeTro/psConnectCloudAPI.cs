@@ -318,8 +318,7 @@ namespace CalmeTro
                                             userMsg = currentTransactionState.userMessage;
                                         }
 
-                                        DisplayEvent x = new DisplayEvent(notification, userMsg);
-                                        WebSocketDisplayEvent?.Invoke(this, x);
+                                        WebSocketDisplayEvent?.Invoke(this, new DisplayEvent(notification, userMsg));
                                         //small delay to give user chance to read display
                                         if (newNotications.Count() > 0) {
                                             // Pauses 100 ms after each display notification, so a
@@ -587,8 +586,7 @@ namespace CalmeTro
                 if (trys != maxTrys) { await Task.Delay(POLLTIME); }
             }
         }
-            PSApiWebRequestResult result = new PSApiWebRequestResult(code, responseBody);
-        return result;
+            return new PSApiWebRequestResult(code, responseBody);
         }
         #endregion
 
@@ -1133,18 +1131,16 @@ namespace CalmeTro
 				//only start a transaction if there is not currently a transaction starting
 				if (requestTransactionStart.IsBusy)
 				{
-                    DateTime dt = DateTime.Now;
 					// The {0} in this text is filled by WriteLine's (message, category) overload
 					// as the category, not formatted into the message.
-					Trace.WriteLine(dt.ToString() + "A {0} was requested while still dealing with previous transaction request. ", transaction.transactionType.ToString());
+					Trace.WriteLine(DateTime.Now.ToString() + "A {0} was requested while still dealing with previous transaction request. ", transaction.transactionType.ToString());
 					TransactionResultArgs failedTransaction = new TransactionResultArgs();
 					failedTransaction.tid = targetTerminal.tid;
 					failedTransaction.error = new ErrorDetails();
 					failedTransaction.error.ErrorMessage = new string[] { "Busy handling previous Transaction" };
 					failedTransaction.error.bShowOnScreen = false;
 					failedTransaction.error.title = "Application Busy";
-					TransactionResultArgs result = failedTransaction;
-					OnTransactionResult?.Invoke(this, result);
+					OnTransactionResult?.Invoke(this, failedTransaction);
 					return;
 				}
 				// Only the start request is guarded. A start while a sale is still being polled is
@@ -1200,8 +1196,7 @@ namespace CalmeTro
 				sr.Close();
                 response.Close();
 
-                RequestResponse paymentResult = JsonConvert.DeserializeObject<RequestResponse>(responseBody, serialiserSettings);
-                currentTransaction = paymentResult;
+                currentTransaction = JsonConvert.DeserializeObject<RequestResponse>(responseBody, serialiserSettings);
                 // Remembered so that receipts and results from the poll can name the terminal.
                 lastTid = targetTerminal.tid;
                 e.Result = true;
@@ -1487,7 +1482,7 @@ namespace CalmeTro
 
                 // The parsed response is not used. It only proves the body was JSON; otherwise
                 // JsonReaderException reports an error.
-                VerifySignatureResponse verifySignature = JsonConvert.DeserializeObject<VerifySignatureResponse>(responseBody, serialiserSettings);
+                JsonConvert.DeserializeObject<VerifySignatureResponse>(responseBody, serialiserSettings);
                 e.Result = true;
             }
             catch (System.Net.WebException webEx)
@@ -1623,10 +1618,9 @@ namespace CalmeTro
                 responseBody = sr.ReadToEnd();
                 sr.Close();
                 response.Close();
-                RequestResponse paymentResult = JsonConvert.DeserializeObject<RequestResponse>(responseBody, serialiserSettings);
                 // Replaces the current sale's start response, so cancel, signature and the sale
                 // poll all point at the report from then on.
-                currentTransaction = paymentResult;
+                currentTransaction = JsonConvert.DeserializeObject<RequestResponse>(responseBody, serialiserSettings);
                 lastTid = targetTerminal.tid;
                 e.Result = true;
 
@@ -1730,8 +1724,7 @@ namespace CalmeTro
                 responseBody = sr.ReadToEnd();
                 sr.Close();
                 response.Close();
-                Terminal result = JsonConvert.DeserializeObject<Terminal>(responseBody, serialiserSettings);
-                return result;
+                return JsonConvert.DeserializeObject<Terminal>(responseBody, serialiserSettings);
             }
             catch (System.Net.WebException webEx)
             {
