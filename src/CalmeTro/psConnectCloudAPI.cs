@@ -565,8 +565,8 @@ namespace CalmeTro
                                         break;
                                 }
                             }
-                            catch (Exception e)
-                            {_= e;
+                            catch (Exception)
+                            {
                                 // A failure while reading the error body leaves the status code
                                 // set and retries.
                                 if (trys != maxTrys) { await Task.Delay(POLLTIME); }

@@ -291,7 +291,7 @@ namespace SeldaVex {
                 isUtf8 = 1;
             }
 
-            var pipeString = $"1|{(uint)printerTarget:D2}{isUtf8:D1}{(uint)docType:D1}{(bCut ? (uint)0 : (uint)1):D1}{(int)0:D35}\n{szReceiptData}";
+            var pipeString = $"1|{(uint)printerTarget:D2}{isUtf8:D1}{(uint)docType:D1}{(bCut ? 0 : 1):D1}{0:D35}\n{szReceiptData}";
             return await this.SendPipeMessage(pipeString);
         }
     }
