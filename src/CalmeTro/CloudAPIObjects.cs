@@ -160,12 +160,12 @@ namespace CalmeTro
                 // Empty input falls back the same way as an unrecognised name.
                 return enumList.First();
             }
-            T trnType = enumList.FirstOrDefault(e => szEnum.Equals(e.ToString(), StringComparison.InvariantCultureIgnoreCase));
+            T enumValue = enumList.FirstOrDefault(e => szEnum.Equals(e.ToString(), StringComparison.InvariantCultureIgnoreCase));
             // For an enum T this is never null, so an unmatched name returns the default member
             // and the trace below is not reached.
-            if (trnType != null)
+            if (enumValue != null)
             {
-                return trnType;
+                return enumValue;
             }
             Trace.WriteLine("Caught Undefined Enum " + typeof(T).Name + "." + reader.Value.ToString());
             return enumList.First();

@@ -166,10 +166,10 @@ namespace CalmeTro
             if (c is MenuStrip)
             {
                 c.ForeColor = TextLight;
-                MenuStrip my = (MenuStrip)c;
+                MenuStrip ms = (MenuStrip)c;
                 
-                my.RenderMode = ToolStripRenderMode.Professional;
-                my.Renderer = new ToolStripProfessionalRenderer(new PattyMenuStripColorTable());
+                ms.RenderMode = ToolStripRenderMode.Professional;
+                ms.Renderer = new ToolStripProfessionalRenderer(new PattyMenuStripColorTable());
                 
             }
 

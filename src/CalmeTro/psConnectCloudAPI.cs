@@ -282,11 +282,11 @@ namespace CalmeTro
                             // The list is reversed, then the count already handled is skipped. For
                             // example, with 2 seen and 5 now, Reverse().Skip(2) yields the last 3
                             // entries of the reversed list.
-                            Notifications[] newNotications = currentTransactionState.notifications.Reverse().Skip(notificationsCount).ToArray();
+                            Notifications[] newNotifications = currentTransactionState.notifications.Reverse().Skip(notificationsCount).ToArray();
                             // Recorded before the loop, so a notification is never replayed even
                             // if handling it throws.
                             notificationsCount = currentTransactionState.notifications.Count;
-                            foreach (Notifications notification in newNotications)
+                            foreach (Notifications notification in newNotifications)
                             {
                                 log(Enum.GetName(typeof(Notifications), notification));
                                 // Each case ends with continue, which moves on to the next
@@ -320,7 +320,7 @@ namespace CalmeTro
 
                                         WebSocketDisplayEvent?.Invoke(this, new DisplayEvent(notification, userMsg));
                                         //small delay to give user chance to read display
-                                        if (newNotications.Count() > 0) {
+                                        if (newNotifications.Count() > 0) {
                                             // Pauses 100 ms after each display notification, so a
                                             // burst of n new notifications delays the next poll by
                                             // n×100 ms.
@@ -505,9 +505,9 @@ namespace CalmeTro
                             code = (int)response.StatusCode;
                             using (Stream responseStream = response.GetResponseStream())
                             {
-                                using (StreamReader sw = new StreamReader(responseStream))
+                                using (StreamReader sr = new StreamReader(responseStream))
                                 {
-                                    responseBody = await sw.ReadToEndAsync();
+                                    responseBody = await sr.ReadToEndAsync();
                                 }
                             }
                         }
@@ -543,9 +543,9 @@ namespace CalmeTro
                             {
                                 using (Stream responseStream = response.GetResponseStream())
                                 {
-                                    using (StreamReader sw = new StreamReader(responseStream))
+                                    using (StreamReader sr = new StreamReader(responseStream))
                                     {
-                                        responseBody = await sw.ReadToEndAsync();
+                                        responseBody = await sr.ReadToEndAsync();
                                         log(responseBody);
                                     }
                                 }
@@ -1124,9 +1124,9 @@ namespace CalmeTro
         {
             try
 			{
-				TransactionStartArgs TransactionStartArgs = new TransactionStartArgs();
-				TransactionStartArgs.transaction = transaction;
-				TransactionStartArgs.targetTerminal = targetTerminal;
+				TransactionStartArgs startArgs = new TransactionStartArgs();
+				startArgs.transaction = transaction;
+				startArgs.targetTerminal = targetTerminal;
 	
 				//only start a transaction if there is not currently a transaction starting
 				if (requestTransactionStart.IsBusy)
@@ -1145,7 +1145,7 @@ namespace CalmeTro
 				}
 				// Only the start request is guarded. A start while a sale is still being polled is
 				// allowed, and it replaces currentTransaction when it succeeds.
-				requestTransactionStart.RunWorkerAsync(TransactionStartArgs);
+				requestTransactionStart.RunWorkerAsync(startArgs);
 			}
             catch (Exception ex) {
                 Trace.WriteLine("Post Transaction Failed:" + ex.Message);//log this some other way so the user doesn't get it popped
