@@ -370,7 +370,7 @@ namespace CalmeTro
 
         void PrintData(ReceiptEventArgs receipt)
         {
-            if (receipt.nTargetPrinter == 2)
+            if (receipt.nTargetPrinter == (int)WebSocketEFTListener.PrinterTarget.REPORTPRINTER)
             {
                 SendReceipt(receipt, WebSocketEFTListener.PrintDocumentType.REPORT);
             }

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using SeldaVex;
 
 namespace CalmeTro
 {
@@ -363,8 +364,7 @@ namespace CalmeTro
                             {
                                 ReceiptEventArgs receipt = new ReceiptEventArgs();
                                 receipt.fromTID = tid;
-                                // 1 is the receipt printer. Reports use 2.
-                                receipt.nTargetPrinter = 1;
+                                receipt.nTargetPrinter = (int)WebSocketEFTListener.PrinterTarget.RECEIPTPRINTER;
                                 receipt.lines = currentTransactionState.receiptLines.CUSTOMER;
                                 WebSocketCustomerReceipt?.Invoke(this, receipt);
                                 LastCustomerReceipt = currentTransactionState.receiptLines.CUSTOMER;
@@ -381,7 +381,7 @@ namespace CalmeTro
                             {
                                 ReceiptEventArgs receipt = new ReceiptEventArgs();
                                 receipt.fromTID = tid;
-                                receipt.nTargetPrinter = 1;
+                                receipt.nTargetPrinter = (int)WebSocketEFTListener.PrinterTarget.RECEIPTPRINTER;
                                 receipt.lines = currentTransactionState.receiptLines.MERCHANT;
                                 WebSocketMerchantReceipt?.Invoke(this, receipt);
                                 LastMerchantReceipt = currentTransactionState.receiptLines.MERCHANT;
@@ -725,7 +725,7 @@ namespace CalmeTro
             {
                 ReceiptEventArgs reportEvent = new ReceiptEventArgs();
                 reportEvent.lines = result.reportLines;
-                reportEvent.nTargetPrinter = 2; //this is a report 
+                reportEvent.nTargetPrinter = (int)WebSocketEFTListener.PrinterTarget.REPORTPRINTER;
                 reportEvent.fromTID = lastTid;
                 OnPrinterData(this, reportEvent);
             }
@@ -798,7 +798,7 @@ namespace CalmeTro
                             if (newMerchant) { 
                                 ReceiptEventArgs receipt = new ReceiptEventArgs();
                                 receipt.lines = transactionResult.receiptLines.MERCHANT;
-                                receipt.nTargetPrinter = 1;
+                                receipt.nTargetPrinter = (int)WebSocketEFTListener.PrinterTarget.RECEIPTPRINTER;
                                 receipt.fromTID = lastTid;
                                 // receiptType tells the listener which copy this is. Both copies
                                 // go to printer 1.
@@ -830,7 +830,7 @@ namespace CalmeTro
                             if (newCustomer) { 
                                 ReceiptEventArgs receipt = new ReceiptEventArgs();
                                 receipt.lines = transactionResult.receiptLines.CUSTOMER;
-                                receipt.nTargetPrinter = 1; 
+                                receipt.nTargetPrinter = (int)WebSocketEFTListener.PrinterTarget.RECEIPTPRINTER;
                                 receipt.fromTID = lastTid;
                                 receipt.receiptType = ReceiptType.CUSTOMER;
                                 OnPrinterData(this, receipt);
